@@ -431,6 +431,7 @@ sealed class Program
     /// </summary>
     static int Main(string[] args)
     {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var currentDiractory = AppDomain.CurrentDomain.BaseDirectory;
 
         if (args.Length == 0)
