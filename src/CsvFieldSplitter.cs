@@ -181,8 +181,11 @@ public sealed class CsvFieldSplitter {
 				index += 1;
 			}
 		} while (index <= line.Length - 1);
-		// The final field is always added, even when it is empty after a trailing separator.
-		this.AddField(true);
+		// The final field is added, even when it is empty after a trailing separator, unless
+		// splitting stopped after a truncated field.
+		if (string.IsNullOrEmpty(this.GetError())) {
+			this.AddField(true);
+		}
 	}
 	private void AddField(bool isLast) {
 		if (this.fieldBuilder.Length > 32767) {

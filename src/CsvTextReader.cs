@@ -111,9 +111,9 @@ internal sealed class CsvTextReader : IDisposable {
 			int next;
 			do {
 				char ch = this.buffer[index];
-				// The check runs before each character is taken, so a line of exactly maxLength
-				// characters throws when it reaches its terminator.
-				if (maxLength > 0 && builtLength + (index - this.position) == maxLength) {
+				// The check runs before each character other than a terminator is taken, so a line
+				// of exactly maxLength characters is accepted.
+				if (maxLength > 0 && builtLength + (index - this.position) == maxLength && ch != '\r' && ch != '\n') {
 					throw new CsvException(maxLength);
 				}
 				if (ch == '\r' || ch == '\n') {

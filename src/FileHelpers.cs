@@ -69,7 +69,7 @@ public sealed class FileHelpers {
 		if(encoding == Encoding.Unicode){
 			return TextEncoding.Unicode;
 		}
-		if(encoding == Encoding.UTF32){
+		if(encoding is UTF32Encoding){
 			return TextEncoding.UTF32;
 		}
 		if(encoding == Encoding.UTF8){
@@ -96,13 +96,16 @@ public sealed class FileHelpers {
 		if(bom[0] == 0xfe && bom[1] == 0xff){
 			return Encoding.BigEndianUnicode;
 		}
+		// This order matters: the UTF-32 little-endian mark FF FE 00 00 is tested before the
+		// UTF-16 mark FF FE.
+		if(bom[0] == 0xff && bom[1] == 0xfe && bom[2] == 0 && bom[3] == 0){
+			return Encoding.UTF32;
+		}
 		if(bom[0] == 0xff && bom[1] == 0xfe){
 			return Encoding.Unicode;
 		}
-		// This order matters: the FF FE test runs before the UTF-32 tests, and the only UTF-32
-		// pattern checked is 00 00 FE FF.
 		if(bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff){
-			return Encoding.UTF32;
+			return new UTF32Encoding(true, true);
 		}
 		if(bom[0] == 0x2b && bom[1] == 0x2f && bom[2] == 0x76){
 			return Encoding.UTF7;

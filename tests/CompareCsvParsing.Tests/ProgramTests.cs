@@ -155,6 +155,13 @@ public class ProgramTests
         Assert.True(FileHelpers.TryGetEncoding(path, out encoding));
         Assert.Equal(TextEncoding.Unicode, encoding);
 
+        File.WriteAllText(path, "a,b\n", new UTF32Encoding(false, true));
+        Assert.True(FileHelpers.TryGetEncoding(path, out encoding));
+        Assert.Equal(TextEncoding.UTF32, encoding);
+
+        File.WriteAllText(path, "a,b\n", new UTF32Encoding(true, true));
+        Assert.Equal("a,b\n", new StreamReader(path, FileHelpers.GetFileEncoding(path), false).ReadToEnd());
+
         Assert.False(FileHelpers.TryGetEncoding(path + ".missing", out encoding));
         Assert.Equal(TextEncoding.ASCII, encoding);
     }
