@@ -156,7 +156,7 @@ public sealed class CsvFieldSplitter {
 						// After a field is truncated, splitting stops and the fields added so far
 						// are kept.
 						if(!string.IsNullOrEmpty(this.GetError())){
-							break;
+							return;
 						}
 						atFieldStart = true;
 						inQuotes = false;
@@ -181,11 +181,8 @@ public sealed class CsvFieldSplitter {
 				index += 1;
 			}
 		} while (index <= line.Length - 1);
-		// The final field is added, even when it is empty after a trailing separator, unless
-		// splitting stopped after a truncated field.
-		if (string.IsNullOrEmpty(this.GetError())) {
-			this.AddField(true);
-		}
+		// The final field is added, even when it is empty after a trailing separator.
+		this.AddField(true);
 	}
 	private void AddField(bool isLast) {
 		if (this.fieldBuilder.Length > 32767) {
