@@ -71,7 +71,7 @@ public static class CsvComparer
     public static CsvFieldSplitter CreateParser(ReaderState parsingParameters)
     {
         // The delimiters come from the options; '.' is passed as the second constructor argument.
-        return new CsvFieldSplitter(parsingParameters.Buffer, '.');
+        return new CsvFieldSplitter(parsingParameters.Delimiters, '.');
     }
     #endregion
 
@@ -79,7 +79,7 @@ public static class CsvComparer
     public static CancellableTextReader OpenReader(string filepath, ReaderState parsingParameters)
     {
         // Opened without cancellation, so a read runs until the file ends or throws.
-        return CancellableTextReader.OpenWithEncoding(filepath, parsingParameters.Encoding, parsingParameters.Buffer, false, CancellationToken.None);
+        return CancellableTextReader.OpenWithEncoding(filepath, parsingParameters.Encoding, parsingParameters.Delimiters, false, CancellationToken.None);
     }
     #endregion
 
@@ -98,14 +98,14 @@ public static class CsvComparer
         using (var reader = CsvComparer.OpenReader(filepath, parsingParameters))
         {
             // Stops at 1000 reported lines; Main prints a "maximum limit" notice when exactly 1000
-            // are found. A Count of 0 means no limit on lines of interest.
+            // are found. A LinesOfInterestCount of 0 means no limit on lines of interest.
             while ((linesOfInterest.Count < 1000) &&
-                ((parsingParameters.Count == 0) || (linesOfInterestCount < parsingParameters.Count)))
+                ((parsingParameters.LinesOfInterestCount == 0) || (linesOfInterestCount < parsingParameters.LinesOfInterestCount)))
             {
                 lineNumber++;
-                // Lines up to Offset are read but never counted; with Offset 2, line 3 is the
-                // first counted line.
-                if (lineNumber > parsingParameters.Offset)
+                // Lines up to SkipLinesCount are read but never counted; with SkipLinesCount 2,
+                // line 3 is the first counted line.
+                if (lineNumber > parsingParameters.SkipLinesCount)
                 {
                     linesOfInterestCount++;
                 }
@@ -137,7 +137,7 @@ public static class CsvComparer
                 if (linesCount > 1)
                 {
                     // First, check for the lines to be skipped
-                    if ((parsingParameters.Offset == 0) || (lineNumber > parsingParameters.Offset))
+                    if ((parsingParameters.SkipLinesCount == 0) || (lineNumber > parsingParameters.SkipLinesCount))
                     {
                         linesOfInterest.Add(lineNumber);
                     }
@@ -145,7 +145,7 @@ public static class CsvComparer
                     // Reads the remaining physical lines of the multi-line record from the plain
                     // reader so both readers stay aligned; with linesCount 3, two more lines are
                     // read here.
-                    while ((linesCount-- > 1) && ((parsingParameters.Count == 0) || (linesOfInterestCount < parsingParameters.Count)))
+                    while ((linesCount-- > 1) && ((parsingParameters.LinesOfInterestCount == 0) || (linesOfInterestCount < parsingParameters.LinesOfInterestCount)))
                     {
                         // Checking in parallel text files...
                         textLine = sr.ReadLine();
@@ -155,20 +155,20 @@ public static class CsvComparer
                         }
 
                         lineNumber++;
-                        if (lineNumber > parsingParameters.Offset)
+                        if (lineNumber > parsingParameters.SkipLinesCount)
                         {
                             linesOfInterestCount++;
                         }
                         // A record that starts inside the skipped header block but runs past it is
-                        // reported at the first line after the block, Offset + 1.
-                        if ((parsingParameters.Offset > 0) && (lineNumber == parsingParameters.Offset + 1))
+                        // reported at the first line after the block, SkipLinesCount + 1.
+                        if ((parsingParameters.SkipLinesCount > 0) && (lineNumber == parsingParameters.SkipLinesCount + 1))
                         {
                             linesOfInterest.Add(lineNumber);
                         }
                     }
                 }
                 // No extra lines in CSV line...
-                else if ((parsingParameters.Offset <= 0) || (lineNumber > parsingParameters.Offset))
+                else if ((parsingParameters.SkipLinesCount <= 0) || (lineNumber > parsingParameters.SkipLinesCount))
                 {
                     // Single-line records are split by the simple splitter and compared field by
                     // field with the CSV reader's result.
@@ -412,9 +412,9 @@ public static class OptionsParser
         var parsingParameters = new ReaderState()
         {
             Encoding = EncodingHelper.GetEncoding(textEncoding, ansiCodePage),
-            Buffer = delimiterChars ?? new char[] { delimiterValue },
-            Offset = skipLinesCount,
-            Count = linesOfInterestCount,
+            Delimiters = delimiterChars ?? new char[] { delimiterValue },
+            SkipLinesCount = skipLinesCount,
+            LinesOfInterestCount = linesOfInterestCount,
         };
 
 

@@ -36,11 +36,11 @@ public class ReaderTests
             "a\"b,c",         // 5 quote inside an unquoted field
             "\"a\" ,b",       // 6 space after a closing quote: "a " against "a"
             " ") + "\n");     // 7 a blank last line, not reported
-        var state = new ReaderState { Encoding = Encoding.UTF8, Buffer = new[] { ',' } };
+        var state = new ReaderState { Encoding = Encoding.UTF8, Delimiters = new[] { ',' } };
         Assert.Equal(new[] { 6 }, CsvComparer.FindDifferentRows(path, state));
 
         var pipes = ProgramTests.WriteFile("\"a||b\"||c\n\"a\" ||b\na|b||c\n");
-        state.Buffer = new[] { '|', '|' };
+        state.Delimiters = new[] { '|', '|' };
         Assert.Equal(new[] { 2 }, CsvComparer.FindDifferentRows(pipes, state));
     }
 }
