@@ -110,17 +110,17 @@ public static class CsvComparer
                     linesOfInterestCount++;
                 }
 
-                string msg;
+                string recordText;
                 // Both readers advance in lockstep: one parsed record from the CSV reader, one
                 // physical line from the plain StreamReader over the same file.
-                var parsedLine = reader.ReadListWithTail(0, out msg);
+                var parsedLine = reader.ReadListWithTail(0, out recordText);
                 var textLine = sr.ReadLine();
 
                 // A null from both means end of file at the same point; a null from only one means
                 // the two readers fell out of step.
-                if ((textLine == null) || (msg == null))
+                if ((textLine == null) || (recordText == null))
                 {
-                    if ((textLine == null) && (msg == null))
+                    if ((textLine == null) && (recordText == null))
                     {
                         break;
                     }
@@ -130,9 +130,9 @@ public static class CsvComparer
                     }
                 }
 
-                // msg holds the raw text the reader consumed for the record; more than one line in
-                // it means the record spanned several physical lines.
-                var linesCount = GetLinesCount(msg);
+                // recordText holds the raw text the reader consumed for the record; more than one
+                // line in it means the record spanned several physical lines.
+                var linesCount = GetLinesCount(recordText);
                 // When there is extra lines(s) in the CSV line...
                 if (linesCount > 1)
                 {
@@ -278,13 +278,13 @@ public static class OptionsParser
             {
                 var arg = args[i];
 
-                var equalityToken4 = arg.IndexOf('=');
+                var equalsIndex = arg.IndexOf('=');
 
                 // An argument with no '=' at index 1 or later keeps the whole text as its name and
                 // a null value; with '=' at index 0 the name is the whole argument.
                 var nameAndValue =
-                    equalityToken4 > 0 ?
-                    new Pair<string, string>(arg.Substring(0, equalityToken4), arg.Substring(equalityToken4 + 1)) :
+                    equalsIndex > 0 ?
+                    new Pair<string, string>(arg.Substring(0, equalsIndex), arg.Substring(equalsIndex + 1)) :
                     new Pair<string, string>(arg, null);
 
                 if (!supportedSettingsNames.Contains(nameAndValue.GetFirst()))
@@ -338,17 +338,17 @@ public static class OptionsParser
                 throw new Exception(string.Format("Cannot have a setting '{0}' unless settings '{1}' is '{2}'", "ansiCodePage", "textEncoding", TextEncoding.ANSI));
             }
 
-            int parseResult4;
-            if (!int.TryParse(settingsDictionary["ansiCodePage"], out parseResult4))
+            int parsedAnsiCodePage;
+            if (!int.TryParse(settingsDictionary["ansiCodePage"], out parsedAnsiCodePage))
             {
                 throw new Exception(string.Format("'{0}' must be an integer", "ansiCodePage"));
             }
-            else if (parseResult4 < 0 || parseResult4 > 65535)
+            else if (parsedAnsiCodePage < 0 || parsedAnsiCodePage > 65535)
             {
                 throw new Exception(string.Format("Range of '{0}' must be within [0, 65535]", "ansiCodePage"));
             }
 
-            ansiCodePage = parseResult4;
+            ansiCodePage = parsedAnsiCodePage;
         }
 
 
@@ -432,11 +432,11 @@ sealed class Program
     static int Main(string[] args)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        var currentDiractory = AppDomain.CurrentDomain.BaseDirectory;
+        var currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         if (args.Length == 0)
         {
-            return (int)PrintReadMe(currentDiractory);
+            return (int)PrintReadMe(currentDirectory);
         }
 
 
@@ -450,7 +450,7 @@ sealed class Program
 
 
             bool isSingleFile;
-            filepaths = ResolveFilepaths(filepathsPattern, currentDiractory, out isSingleFile);
+            filepaths = ResolveFilepaths(filepathsPattern, currentDirectory, out isSingleFile);
             if (isSingleFile)
             {
                 // A single named file is validated here, while a wildcard pattern that matches
