@@ -86,9 +86,8 @@ public static class CsvComparer
     #region FindDifferentRows
     public static List<int> /* 1-based */ FindDifferentRows(string filepath, ReaderState parsingParameters)
     {
-        int lineNumber;
         var linesOfInterest = new List<int>(); /* 1-based */
-        lineNumber = 0; /* 1-based */
+        int lineNumber = 0; /* 1-based */
         int linesOfInterestCount = 0;
 
         var parser = CsvComparer.CreateParser(parsingParameters);
@@ -409,16 +408,13 @@ public static class OptionsParser
         }
 
 
-        var parsingParameters = new ReaderState()
+        return new ReaderState()
         {
             Encoding = EncodingHelper.GetEncoding(textEncoding, ansiCodePage),
             Delimiters = delimiterChars ?? new char[] { delimiterValue },
             SkipLinesCount = skipLinesCount,
             LinesOfInterestCount = linesOfInterestCount,
         };
-
-
-        return parsingParameters;
     }
     #endregion
 }

@@ -250,7 +250,7 @@ public abstract class CsvLineParser {
 			nextEnding = null;
 			return null;
 		}
-		long totalLength = ((long)line.Length + (long)lineEnding.Length + chunk.Length);
+		long totalLength = (long)line.Length + lineEnding.Length + chunk.Length;
 		if (totalLength > maxLength) {
 			throw new CsvException(maxLength);
 		}

@@ -108,7 +108,6 @@ internal sealed class CsvTextReader : IDisposable {
 				throw new OperationCanceledException(cancellationToken);
 			}
 			int index = this.position;
-			int next;
 			do {
 				char ch = this.buffer[index];
 				// The check runs before each character other than a terminator is taken, so a line
@@ -143,14 +142,13 @@ internal sealed class CsvTextReader : IDisposable {
 				} else if (ch == '\"') {
 					hasQuotes = true;
 				}
-				next = index + 1;
-				index = next;
-			} while (next < this.count);
+				index += 1;
+			} while (index < this.count);
 			// No terminator was found in this fill, so the rest of the buffer is kept and reading
 			// continues; at end of input the unterminated tail is returned.
-			next = this.count - this.position;
-			this.lineBuilder.Append(this.buffer, this.position, next);
-			builtLength += next;
+			int tailLength = this.count - this.position;
+			this.lineBuilder.Append(this.buffer, this.position, tailLength);
+			builtLength += tailLength;
 		} while (!(this.FillBuffer() <= 0));
 		return this.lineBuilder.ToString();
 	}
