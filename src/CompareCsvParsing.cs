@@ -457,7 +457,7 @@ sealed class Program
             {
                 Console.WriteLine(ResourceStrings.GetString(-1915542168));
 
-                return 0;
+                return (int)ExitCode.SUCCESS_NO_PROBLEMS_FOUND;
             }
 
 
